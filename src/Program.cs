@@ -1279,8 +1279,9 @@ namespace VTS_ServiceHost
           try
           {
               // With per-package logging on, each distinct Source gets its own log file created on
-              // first use; a null Source maps to the main "" logger.
-              var log = ServicePackagesLogToFiles ? m_loggers.GetOrAdd(a_e.Source??"", (a) => new Lazy<ILog>(() => OpenPackageLogger(a))).Value : m_mainLog;
+              // first use; a null Source, or any Source with it off, maps to the main "" logger,
+              // which is opened here too when a message comes before SetupLogger.
+              var log = m_loggers.GetOrAdd(ServicePackagesLogToFiles ? a_e.Source??"" : "", (a) => new Lazy<ILog>(() => OpenPackageLogger(a))).Value;
               log.Log(message);
           }
           catch (Exception x)

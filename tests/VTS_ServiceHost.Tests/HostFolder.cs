@@ -53,28 +53,34 @@ namespace VTS_ServiceHost.Tests
         /// </summary>
         public Tuple<int, string> Run(params string[] a_args)
         {
-            var started = Start("mono", "VTS_ServiceHost.exe " + string.Join(" ", a_args));
-            Assert.True(started.Item1.WaitForExit(60000), "The program did not end:\n" + started.Item2);
-            started.Item1.WaitForExit();
-            return Tuple.Create(started.Item1.ExitCode, started.Item2.ToString());
+            var process = Launch("mono", "VTS_ServiceHost.exe " + string.Join(" ", a_args));
+            var stdout = process.StandardOutput.ReadToEndAsync();
+            var stderr = process.StandardError.ReadToEndAsync();
+            Assert.True(process.WaitForExit(60000), "The program did not end");
+            return Tuple.Create(process.ExitCode, stdout.Result + stderr.Result);
         }
 
         /// <summary>
-        /// Starts a program in the folder and collects what it prints; the folder's disposal ends
-        /// it if it still runs.
+        /// Starts a program in the folder; the function gives what it has printed so far. The
+        /// folder's disposal ends it if it still runs.
         /// </summary>
-        public Tuple<Process, StringBuilder> Start(string a_program, string a_args)
+        public Tuple<Process, Func<string>> Start(string a_program, string a_args)
         {
             var output = new StringBuilder();
-            var process = new Process { StartInfo = new ProcessStartInfo(a_program, a_args) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true } };
+            var process = Launch(a_program, a_args);
             DataReceivedEventHandler collect = (a_sender, a_e) => { lock (output) output.AppendLine(a_e.Data); };
             process.OutputDataReceived += collect;
             process.ErrorDataReceived += collect;
-            process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+            return Tuple.Create<Process, Func<string>>(process, () => { lock (output) return output.ToString(); });
+        }
+
+        private Process Launch(string a_program, string a_args)
+        {
+            var process = Process.Start(new ProcessStartInfo(a_program, a_args) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true });
             m_started.Add(process);
-            return Tuple.Create(process, output);
+            return process;
         }
 
         /// <summary>

@@ -91,8 +91,8 @@ namespace VTS_ServiceHost.Tests
             using (var host = new HostFolder(Settings(), SERVICE_PACKAGE))
             {
                 var daemon = host.Start("mono", "VTS_ServiceHost.exe --daemon --noHelp");
-                HostFolder.WaitFor(() => daemon.Item2.ToString(), "Non user-interactive mode, waiting for termination.");
-                Assert.Contains("Entering deamon mode.", daemon.Item2.ToString());
+                HostFolder.WaitFor(daemon.Item2, "Non user-interactive mode, waiting for termination.");
+                Assert.Contains("Entering deamon mode.", daemon.Item2());
                 Assert.False(daemon.Item1.HasExited);
             }
         }
@@ -103,16 +103,18 @@ namespace VTS_ServiceHost.Tests
             using (var host = new HostFolder(Settings(), SERVICE_PACKAGE))
             {
                 var daemon = host.Start("mono", "VTS_ServiceHost.exe -d --noHelp");
-                HostFolder.WaitFor(() => daemon.Item2.ToString(), "waiting for termination");
+                HostFolder.WaitFor(daemon.Item2, "waiting for termination");
                 host.WriteConfig(Settings("LogSuffix", "Y"));
                 HostFolder.WaitFor(() => host.ReadLog("VTS_ServiceHost_.log"), "* Configuration changed: " + host.ConfigFile);
             }
         }
 
-        [Fact]
-        public void ServiceMode_UnderMonoService_EndsWithTheLicenceRefusal()
+        [Theory]
+        [InlineData("true")]
+        [InlineData("false")]
+        public void ServiceMode_UnderMonoService_EndsWithTheLicenceRefusal(string a_packageLogs)
         {
-            using (var host = new HostFolder(Settings(), SERVICE_PACKAGE))
+            using (var host = new HostFolder(Settings("ServicePackagesLogToFiles", a_packageLogs), SERVICE_PACKAGE))
             {
                 var service = host.Start("mono-service", "--no-daemon -l:" + Path.Combine(host.Dir, "svc.lock") + " VTS_ServiceHost.exe");
                 Assert.True(service.Item1.WaitForExit(60000));
