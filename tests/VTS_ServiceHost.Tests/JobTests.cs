@@ -93,6 +93,7 @@ namespace VTS_ServiceHost.Tests
                 var daemon = host.Start("mono", "VTS_ServiceHost.exe --daemon --noHelp");
                 HostFolder.WaitFor(daemon.Item2, "Non user-interactive mode, waiting for termination.");
                 Assert.Contains("Entering deamon mode.", daemon.Item2());
+                Assert.Contains(LICENCE_REFUSAL, daemon.Item2());
                 Assert.False(daemon.Item1.HasExited);
             }
         }
