@@ -262,7 +262,8 @@ namespace VTS_ServiceHost
 
             // In test mode the packages are started and checked, and the host is then stopped
             // right after reporting.
-            if (!StartServiceHost(runMode == RunMode.Test))
+            // A failed start keeps the specific code that StartServiceHost set.
+            if (!StartServiceHost(runMode == RunMode.Test) && Environment.ExitCode == 0)
             {
                 Environment.ExitCode = 1;
             }
@@ -284,6 +285,9 @@ namespace VTS_ServiceHost
                                           {
                                               Log("Ctrl-C pressed");
                                               LogSysInfo();
+                                              // Cancelled so the process is not killed: the wait
+                                              // loop ends and the host is stopped and logs flushed.
+                                              args.Cancel = true;
                                               _mreExit.Set();
                                           };
                 Console.WriteLine();
@@ -429,10 +433,10 @@ namespace VTS_ServiceHost
 
         private void RunnerLogThreadProc()
         {
-            // The set of open hosts is captured once: the loop stops only if none were open at the
-            // start. After a restart the old list stays non-empty, which keeps this thread alive.
+            // The set of open hosts is captured once; the loop stops when none of them is still
+            // open, e.g. after a restart closed them and started a new thread for the new hosts.
             var servicesAlive = m_serviceHelper.AttachedServiceHosts.Where(h => h.State == CommunicationState.Opened).ToList();
-            while (servicesAlive.Any())
+            while (servicesAlive.Any(h => h.State == CommunicationState.Opened))
             {
                 // Hours are converted to milliseconds, e.g. 0.5 -> 1,800,000. A value above about
                 // 596 hours overflows the int cast.
@@ -482,7 +486,7 @@ namespace VTS_ServiceHost
         private static List<Tuple<Uri, DateTime>> GetFilesModificationDates()
         {
             return GetFilesRecursively(GetPackagesDir(), GetTypeFilter())
-                .Where(x => FileFilter.IsMatch(x.ToString()))
+                .Where(x => FileFilter.IsMatch(x.String()))
                 .Select(x => new Tuple<Uri, DateTime>(x, VFile.GetLastWriteTime(x)))
                 .ToList();
         }
@@ -1001,7 +1005,9 @@ namespace VTS_ServiceHost
             {
                 LogError("!!! HOST:" + x);
                 SetStatus("CANNOT START, check logs");
-                Environment.ExitCode = 6;
+                // Code 5 (host open failed, rethrown above) is kept; anything else is unexpected.
+                if (Environment.ExitCode != 5)
+                    Environment.ExitCode = 6;
                 return false;
             }
         }
@@ -1290,7 +1296,8 @@ namespace VTS_ServiceHost
               // level 200 to the fallback logger, so the original text is not lost.
               message.Message = "Error logging to " + a_e.Source + " " + x + "\r\n\r\nOriginal message: " + message;
               message.Level = 200;
-              m_lastResortLogger.Log(message);
+              // Null before SetupLogger (service mode logs before Init); the message is then lost.
+              m_lastResortLogger?.Log(message);
           }
         }
 

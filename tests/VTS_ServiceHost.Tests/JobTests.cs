@@ -90,11 +90,19 @@ namespace VTS_ServiceHost.Tests
         {
             using (var host = new HostFolder(Settings(), SERVICE_PACKAGE))
             {
-                var daemon = host.Start("mono", "VTS_ServiceHost.exe --daemon --noHelp");
+                // script gives the daemon a terminal, where Mono turns Ctrl-C into CancelKeyPress.
+                var daemon = host.Start("script", "-qec \"mono VTS_ServiceHost.exe --daemon --noHelp --noWait\" /dev/null");
                 HostFolder.WaitFor(daemon.Item2, "Non user-interactive mode, waiting for termination.");
                 Assert.Contains("Entering deamon mode.", daemon.Item2());
                 Assert.Contains(LICENCE_REFUSAL, daemon.Item2());
                 Assert.False(daemon.Item1.HasExited);
+
+                // Ctrl-C stops the host and flushes the logs before the program ends.
+                daemon.Item1.StandardInput.Write("\u0003");
+                daemon.Item1.StandardInput.Flush();
+                Assert.True(daemon.Item1.WaitForExit(60000));
+                Assert.Equal(1, daemon.Item1.ExitCode);
+                Assert.Contains("ABORTING - user request.", host.ReadLog("VTS_ServiceHost_.log"));
             }
         }
 
@@ -124,6 +132,20 @@ namespace VTS_ServiceHost.Tests
                 Assert.Contains("Running as Windows service", log);
                 Assert.Contains("1/1\t[SRV OK]\t/a.transform", log);
                 Assert.Contains(LICENCE_REFUSAL, log);
+            }
+        }
+
+        [Fact]
+        public void ServiceMode_StartsWhenTheFirstLogCannotBeWritten()
+        {
+            using (var host = new HostFolder(Settings("LogDir", "logs"), SERVICE_PACKAGE))
+            {
+                // Before Init the main log is opened in the exe folder; a folder in its place makes
+                // that first message fail.
+                Directory.CreateDirectory(Path.Combine(host.Dir, "VTS_ServiceHost_.log"));
+                var service = host.Start("mono-service", "--no-daemon -l:" + Path.Combine(host.Dir, "svc.lock") + " VTS_ServiceHost.exe");
+                Assert.True(service.Item1.WaitForExit(60000));
+                Assert.Contains(LICENCE_REFUSAL, host.ReadLog("logs/VTS_ServiceHost_.log"));
             }
         }
 
