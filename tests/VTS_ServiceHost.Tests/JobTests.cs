@@ -90,8 +90,9 @@ namespace VTS_ServiceHost.Tests
         {
             using (var host = new HostFolder(Settings(), SERVICE_PACKAGE))
             {
-                // script gives the daemon a terminal, where Mono turns Ctrl-C into CancelKeyPress.
-                var daemon = host.Start("script", "-qec \"mono VTS_ServiceHost.exe --daemon --noHelp --noWait\" /dev/null");
+                // script gives the daemon a terminal, where Mono turns Ctrl-C into CancelKeyPress (not
+                // on a "dumb" one). exec keeps the shell from ending on the Ctrl-C itself.
+                var daemon = host.Start("env", "SHELL=/bin/sh TERM=xterm script -qec \"exec mono VTS_ServiceHost.exe --daemon --noHelp --noWait\" /dev/null");
                 HostFolder.WaitFor(daemon.Item2, "Non user-interactive mode, waiting for termination.");
                 Assert.Contains("Entering deamon mode.", daemon.Item2());
                 Assert.Contains(LICENCE_REFUSAL, daemon.Item2());
