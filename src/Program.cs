@@ -208,8 +208,8 @@ namespace VTS_ServiceHost
                 NugetPackagesAsmResolver.Start(false);
 
             // A command-line ServicesToStart overrides the appSettings value in StartServiceHost.
-            if (_argumentsParser.Params.TryGetValue("ServicesToStart", out var svcToStarting))
-                _servicesToStart = ParseServicesToStart(svcToStarting);
+            if (_argumentsParser.Params.TryGetValue("ServicesToStart", out var servicesToStartArg))
+                _servicesToStart = ParseServicesToStart(servicesToStartArg);
 
             // The node environment is set up before SetStatus, which does nothing until
             // EnvNode.Default is started.
@@ -296,14 +296,14 @@ namespace VTS_ServiceHost
                 Console.Out.Flush();
                 Console.Error.Flush();
 
-                bool f = true;
+                bool showPrompt = true;
                 // Wakes every second to check for exit. In interactive mode ReadLine blocks, so
                 // exit is seen only after ENTER or the end of input.
                 while (!_mreExit.WaitOne(1000))
                 {
                     if (Environment.UserInteractive)
                     {
-                        if (f)
+                        if (showPrompt)
                             Console.WriteLine("\r\nPress ENTER to write watchdog data or Ctrl-C to stop the service.");
                         string read = Console.ReadLine();
                         // A null from ReadLine means input was closed; after that the prompt is no
@@ -311,7 +311,7 @@ namespace VTS_ServiceHost
                         if (read != null)
                             m_serviceHelper.WriteWatchdogInfo("User request");
                         else
-                            f = false;
+                            showPrompt = false;
                     }
                 }
                 LogInfo("ABORTING - user request.");
@@ -363,9 +363,9 @@ namespace VTS_ServiceHost
             var argCommandLine = _args.Join(" ");
             LogInfo("Program arguments: " + argCommandLine);
             // Control characters (below 32) count as non-ASCII here too; 127 is allowed.
-            var then = argCommandLine.Where(c => c < 32 || c > 127).ToList();
-            if (then.Count > 0)
-                Log("Program arguments are not only ASCII: " + new string(then.ToArray()) + " HEX: " + String.Join(", ", then.Select(c=>((ushort)c).ToString("X"))));
+            var nonAsciiChars = argCommandLine.Where(c => c < 32 || c > 127).ToList();
+            if (nonAsciiChars.Count > 0)
+                Log("Program arguments are not only ASCII: " + new string(nonAsciiChars.ToArray()) + " HEX: " + String.Join(", ", nonAsciiChars.Select(c=>((ushort)c).ToString("X"))));
         }
 
         private bool VerifyKnownArgs()
@@ -445,13 +445,13 @@ namespace VTS_ServiceHost
             }
         }
 
-        private bool IsValidPackage(Uri item1)
+        private bool IsValidPackage(Uri a_packageUri)
         {
             try
             {
                 // Validating a package loads it into HostContext and registers its descriptor as a
                 // side effect. Any exception counts as invalid.
-                var pkg = HostContext.Instance.GetLoadPackage(item1.String(), null, true);
+                var pkg = HostContext.Instance.GetLoadPackage(a_packageUri.String(), null, true);
                 return m_serviceHelper.TryRegisterPackageDescriptor(pkg) == null;
             }
             catch
@@ -534,18 +534,18 @@ namespace VTS_ServiceHost
                 Log(sMefInitErr);
 
             // Forwards node-environment log events into this host's log levels.
-            CommonNodeEnvSetup.Log += (a_sender, a_a) =>
+            CommonNodeEnvSetup.Log += (a_sender, a_e) =>
                                       {
-                                          switch (a_a.Severity)
+                                          switch (a_e.Severity)
                                           {
                                               case LogEventArgs.SeverityEn.Error:
-                                                  LogError(a_a.Message);
+                                                  LogError(a_e.Message);
                                                   break;
                                               case LogEventArgs.SeverityEn.Warning:
-                                                  Log(a_a.Message);
+                                                  Log(a_e.Message);
                                                   break;
                                               default:
-                                                  LogInfo(a_a.Message);
+                                                  LogInfo(a_e.Message);
                                                   break;
                                           }
                                       };
@@ -1078,10 +1078,10 @@ namespace VTS_ServiceHost
 
         #endregion
 
-        private void DisplayHelp(ArgumentsParser a_arg1, string a_arg2)
+        private void DisplayHelp(ArgumentsParser a_argumentsParser, string a_value)
         {
-            Console.WriteLine(a_arg1.GetUsageLine());
-            Console.WriteLine(a_arg1.GetHelp());
+            Console.WriteLine(a_argumentsParser.GetUsageLine());
+            Console.WriteLine(a_argumentsParser.GetHelp());
         }
 
         #region IService Members
@@ -1121,17 +1121,17 @@ namespace VTS_ServiceHost
             CommonNodeEnvSetup.NotifyOfChangedConfig = NotifyOfChangedConfig;
         }
 
-        private void NotifyOfChangedConfig(string a_s, ConfigReplacer.ConfigurationChangedEventArgs a_configurationChangedEventArgs)
+        private void NotifyOfChangedConfig(string a_message, ConfigReplacer.ConfigurationChangedEventArgs a_configurationChangedEventArgs)
         {
-            Log("*\r\n*\r\n*\r\n* " + a_s);
+            Log("*\r\n*\r\n*\r\n* " + a_message);
         }
 
-        private bool DefaultOnCommandHandlers(EnvNode a_aSender, EnvNode.CmdEventArgs a_aCmdEa)
+        private bool DefaultOnCommandHandlers(EnvNode a_sender, EnvNode.CmdEventArgs a_cmdArgs)
         {
 
             // Returns true (handled) for commands starting with "DIAG", ignoring case, without
             // doing anything else.
-            if (!a_aCmdEa.Command.StartsWith("DIAG", StringComparison.OrdinalIgnoreCase))
+            if (!a_cmdArgs.Command.StartsWith("DIAG", StringComparison.OrdinalIgnoreCase))
                 return false;
 
             return true;
@@ -1146,7 +1146,7 @@ namespace VTS_ServiceHost
         /// Installs VTSRuntime as a Windows service.
         /// </summary>
         /// <param name="a_argumentsParser"></param>
-        private void InstallAsService(ArgumentsParser a_argumentsParser, string a_par)
+        private void InstallAsService(ArgumentsParser a_argumentsParser, string a_value)
         {
             string serviceName = GetAppSettingsParameter(SERVICE_NAME_APP_SETTING, null);
 
@@ -1185,7 +1185,7 @@ namespace VTS_ServiceHost
         /// Uninstalls VTSRuntime from Windows services.
         /// </summary>
         /// <param name="a_argumentsParser"></param>
-        private void UninstallService(ArgumentsParser a_argumentsParser, string a_s)
+        private void UninstallService(ArgumentsParser a_argumentsParser, string a_value)
         {
             string serviceName = GetAppSettingsParameter(SERVICE_NAME_APP_SETTING, null);
             if (serviceName == null) return;
@@ -1221,13 +1221,13 @@ namespace VTS_ServiceHost
                                  };
 
             Trace.Listeners.Add(new NotifyingTraceListener(
-                                    a_s =>
+                                    a_text =>
                                     {
                                         // Only trace output that NugetPackagesAsmResolver
                                         // classifies as non-repeatable is forwarded, which keeps
                                         // repeated binding noise out of the main log.
-                                        if (NugetPackagesAsmResolver.NonRepeatableException(a_s))
-                                            m_mainLog.Log("DEBUG:\t" + a_s?.TrimEnd(' ', '\r', '\n', '\t'));
+                                        if (NugetPackagesAsmResolver.NonRepeatableException(a_text))
+                                            m_mainLog.Log("DEBUG:\t" + a_text?.TrimEnd(' ', '\r', '\n', '\t'));
                                     }));
 
             LogInfo("Log dir: " + m_logDir);
