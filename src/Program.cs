@@ -595,10 +595,10 @@ namespace VTS_ServiceHost
 
         private static void ConsoleRed(string a_msg)
         {
-            var savdCol = Console.ForegroundColor;
+            var savedColor = Console.ForegroundColor;
             Console.ForegroundColor = ConsoleColor.Red;
             Console.WriteLine(a_msg);
-            Console.ForegroundColor = savdCol;
+            Console.ForegroundColor = savedColor;
         }
 
         private void InitPackages()
@@ -778,7 +778,7 @@ namespace VTS_ServiceHost
             var file = files[i].String();
             // Assumes every file path starts with packagesPath; it is cut off to show the path
             // relative to the package folder.
-            var vitualFile = file.Substring(packagesPath.Length);
+            var virtualFile = file.Substring(packagesPath.Length);
             var num = i + 1;
             try
             {
@@ -786,10 +786,10 @@ namespace VTS_ServiceHost
                 // Trying and early-rejecting non-web-service-compliant packages. Webservice packages will not be valid only when there's an error, will be fixed in runtime (e.g. endpoints are mutated so these might differ).
                 string sErrIsSvcPkg = m_serviceHelper.TryRegisterPackageDescriptor(pkg);
                 if (sErrIsSvcPkg == null)
-                    LogInfo($"{num}/{files.Count}\t[SRV OK]\t{vitualFile}");
+                    LogInfo($"{num}/{files.Count}\t[SRV OK]\t{virtualFile}");
                 else
                 {
-                    LogInfo($"{num}/{files.Count}\t[NonSRV]\t{vitualFile}");
+                    LogInfo($"{num}/{files.Count}\t[NonSRV]\t{virtualFile}");
                     // A package that is not a service package is fine and stays loaded; only a
                     // service package that fails registration counts as invalid and is unloaded.
                     if (pkg.IsWebSvcPkg)
@@ -807,9 +807,9 @@ namespace VTS_ServiceHost
             {
                 // A missing version is logged by type name only, without a stack trace.
                 if (x.GetType().Name.Contains("VersionNotExists"))
-                    LogError(num + "/" + files.Count + ": " + vitualFile + "\t" + x.GetType().Name);
+                    LogError(num + "/" + files.Count + ": " + virtualFile + "\t" + x.GetType().Name);
                 else
-                    LogError(num + "/" + files.Count + ": " + vitualFile + "\t" + x);
+                    LogError(num + "/" + files.Count + ": " + virtualFile + "\t" + x);
             }
         }
 
@@ -1170,12 +1170,12 @@ namespace VTS_ServiceHost
 
             if (setting == null)
             {
-                string msgDefultAction = String.Empty;
+                string msgDefaultAction = String.Empty;
                 if (a_defaultValue != null)
                 {
-                    msgDefultAction = ", using default value: " + a_defaultValue;
+                    msgDefaultAction = ", using default value: " + a_defaultValue;
                 }
-                Console.WriteLine("No option '{0}' in configuration file, in appSettings' section (configuration//appSettings// key='{0}'){1}", a_settingName, msgDefultAction);
+                Console.WriteLine("No option '{0}' in configuration file, in appSettings' section (configuration//appSettings// key='{0}'){1}", a_settingName, msgDefaultAction);
                 return a_defaultValue;
             }
             return setting;
