@@ -506,13 +506,13 @@ namespace VTS_ServiceHost
         public void ClearCache()
         {
             // Only DatabaseVersionServer has the cache; other implementations are left alone.
-            var x = BaseLib.Extensions.GetService<IVersionServerControl>(VtsVersionServerBase.Instance) as VSoft.VersionServer.Impl.DatabaseVersionServer;
-            if (x != null)
+            var databaseVersionServer = BaseLib.Extensions.GetService<IVersionServerControl>(VtsVersionServerBase.Instance) as VSoft.VersionServer.Impl.DatabaseVersionServer;
+            if (databaseVersionServer != null)
             {
                 // The private static field "Sm_cache" is read by reflection, so renaming or
                 // retyping that field breaks this at runtime.
-                var sm_cache = typeof(VSoft.VersionServer.Impl.DatabaseVersionServer).GetField("Sm_cache", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.GetField).GetValue(x);
-                ((System.Collections.Concurrent.ConcurrentDictionary<Tuple<Guid, string, string>, string>)sm_cache).Clear();
+                var cache = typeof(VSoft.VersionServer.Impl.DatabaseVersionServer).GetField("Sm_cache", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.GetField).GetValue(databaseVersionServer);
+                ((ConcurrentDictionary<Tuple<Guid, string, string>, string>)cache).Clear();
             }
         }
 
@@ -583,14 +583,12 @@ namespace VTS_ServiceHost
         private static bool IsInterestingAsmName(string a_asmName)
         {
             bool Has(string b) => a_asmName.IndexOf(b, StringComparison.Ordinal) >= 0;
-            {
-                // Only full names (containing a comma) are reported. XmlSerializers and
-                // culture-specific satellite assemblies are expected to be missing and are
-                // skipped.
-                return a_asmName.IndexOf(',') > 0 // Good asm name (full name a.k.a. weak name)
-                       && !Has(".XmlSerializers") && (!Has("Culture=") || Has("Culture=neutral")) // Skip XmlSerializers and culture-specific resource assemblies
-                       ;
-            }
+            // Only full names (containing a comma) are reported. XmlSerializers and
+            // culture-specific satellite assemblies are expected to be missing and are
+            // skipped.
+            return a_asmName.IndexOf(',') > 0 // Good asm name (full name a.k.a. weak name)
+                   && !Has(".XmlSerializers") && (!Has("Culture=") || Has("Culture=neutral")) // Skip XmlSerializers and culture-specific resource assemblies
+                   ;
         }
 
         private static void ConsoleRed(string a_msg)
@@ -717,7 +715,7 @@ namespace VTS_ServiceHost
             {
                 // The directory is added to the exception message so it shows which folder failed
                 // to list.
-                throw new TargetInvocationException("Directory: " + (a_startDir), x.PreserveStackTrace());
+                throw new TargetInvocationException("Directory: " + a_startDir, x.PreserveStackTrace());
             }
         }
 
@@ -1306,7 +1304,7 @@ namespace VTS_ServiceHost
         /// restart. Defaults to true when the key is missing.
         /// </summary>
         public static bool ServicePackagesLogToFiles => _logServicePackagesToFiles??(_logServicePackagesToFiles = su.read.ReadBool(ConfigurationManager.AppSettings["ServicePackagesLogToFiles"], true)) ?? false;
-        private static bool ?_logServicePackagesToFiles;
+        private static bool? _logServicePackagesToFiles;
 
         private VTSLogger OpenLogger(string a_source)
         {
