@@ -1270,7 +1270,7 @@ namespace VTS_ServiceHost
 
           // Severity maps to Vision log levels: None -> 900, Warning -> 300, Error -> 90. These
           // must stay consistent with the thresholds in VisionLogLevel2EventLogEntryType (90 ->
-          // Error, 300 -> Information, since 300 is not below 300).
+          // Error, 300 -> Warning, 900 -> Information).
           var message = new LogMessage() 
           {
               Message = a_e.Message,
